@@ -856,7 +856,7 @@ namespace 哔哩哔哩视频重命名
                     {
                         //查找Json 0
                         string partname = "";
-                        string jsonpath = directorysc[directorycindex] + "\\entry.json";
+                        string jsonpath = Path.Combine(directorysc[directorycindex], "entry.json");
                         VideoJson model = JsonConvert.DeserializeObject<VideoJson>(File.ReadAllText(jsonpath, System.Text.Encoding.UTF8));
                         //分集标题
                         if (model.page_data != null)
@@ -872,7 +872,7 @@ namespace 哔哩哔哩视频重命名
                         {
                             trdr["文本"] = trdr["文本"] + "___" + model.title;
                             trdr["Logo地址"] = model.cover;
-                            trdr["Logo路径"] = savepath + "\\" + trdr["文本"] + "\\" + trdr["文本"] + ".jpg";
+                            trdr["Logo路径"] = Path.Combine(savepath, trdr["文本"].ToString(), trdr["文本"] + ".jpg");
                         }
                         string[] csubdirectorysc = Directory.GetDirectories(directorysc[directorycindex]);
                         bool isfirstsub = true;
@@ -905,8 +905,8 @@ namespace 哔哩哔哩视频重命名
                                     if (model.media_type == 2)
                                     {
                                         //判断Dash
-                                        string mp4 = csubdirectorysc[subdirectorycindex] + "\\video.m4s";
-                                        string amp4 = csubdirectorysc[subdirectorycindex] + "\\audio.m4s";
+                                        string mp4 = Path.Combine(csubdirectorysc[subdirectorycindex], "video.m4s");
+                                        string amp4 = Path.Combine(csubdirectorysc[subdirectorycindex], "audio.m4s");
                                         //子集内第几集
                                         filecount = filecount + 1;
                                         //目录 1
@@ -926,7 +926,7 @@ namespace 哔哩哔哩视频重命名
                                             drdr["源视频列表"] = empty_img;
                                             drdr["处理状态"] = "预备";
                                             drdr["源视频路径"] = mp4;
-                                            drdr["源视频路径保存"] = savepath + "\\" + trdr["文本"] + "\\" + drdr["文本"] + ".mp4";
+                                            drdr["源视频路径保存"] = Path.Combine(savepath, trdr["文本"].ToString(), drdr["文本"] + ".mp4");
                                             drdr["源音频路径"] = amp4;
                                             videodt.Rows.Add(drdr);
                                             //目录++ 1
@@ -972,7 +972,7 @@ namespace 哔哩哔哩视频重命名
                                             drdr["源视频列表"] = empty_img;
                                             drdr["处理状态"] = "预备";
                                             drdr["源视频路径"] = csubdirectoryscfiles[filec];
-                                            drdr["源视频路径保存"] = savepath + "\\" + trdr["文本"] + "\\" + drdr["文本"] + ".mp4";
+                                            drdr["源视频路径保存"] = Path.Combine(savepath, trdr["文本"].ToString(), drdr["文本"] + ".mp4");
                                             drdr["源音频路径"] = "";
                                             videodt.Rows.Add(drdr);
                                             //目录++ 1
