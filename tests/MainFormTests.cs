@@ -3,7 +3,10 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -35,7 +38,7 @@ namespace 哔哩哔哩视频重命名.Tests
                 {
                     string dir = NewDir();
                     var fbd = (FolderBrowserDialog)Field(row[0]).GetValue(form);
-                    var timer = new Timer { Interval = 200 };
+                    var timer = new System.Windows.Forms.Timer { Interval = 200 };
                     timer.Tick += delegate
                     {
                         Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
@@ -69,7 +72,7 @@ namespace 哔哩哔哩视频重命名.Tests
                     Click(form, "openpathbtn");
                     Click(form, "opensavepathbtn");
                     for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++)
-                        System.Threading.Thread.Sleep(50);
+                        Thread.Sleep(50);
                     Assert.Equal(new[] { "/源", "/存" }.OrderBy(a => a), File.ReadAllLines(log).OrderBy(a => a));
                 }
             }
@@ -140,11 +143,88 @@ namespace 哔哩哔哩视频重命名.Tests
             }
         }
 
-        // <root>/av1: one DASH part; <root>/av2: one part of two .blv segments, named so that only number order puts 2 before 10
-        static void Tree(string root)
+        [Fact]
+        public void StartDownloadsCoversAndMakesTheNamedMp4s()
         {
-            Part(root, "av1", "{\"media_type\":2,\"title\":\"标题一\",\"cover\":\"http://127.0.0.1/1.jpg\",\"page_data\":{\"part\":\"第一部分\"}}", "80", "video.m4s", "audio.m4s");
-            Part(root, "av2", "{\"media_type\":1,\"title\":\"标题二\",\"cover\":\"http://127.0.0.1/2.jpg\",\"ep\":{\"index_title\":\"第二集\"}}", "lua.flv.80", "10.blv", "2.blv");
+            string root = NewDir(), save = NewDir(), cover = Path.Combine(NewDir(), "cover.jpg");
+            Ffmpeg("-f lavfi -i testsrc=size=64x48 -frames:v 1 \"" + cover + "\"");
+            var listener = new HttpListener();
+            int port = FreePort();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (HttpListenerException) { return; }
+                    byte[] bytes = File.ReadAllBytes(cover);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Tree(root, "http://127.0.0.1:" + port + "/");
+                Media(root, "av1", "80", "video.m4s", "audio.m4s");
+                Media(root, "av2", "lua.flv.80", "10.blv", "2.blv");
+                using (var form = Loaded(root, save))
+                {
+                    ((CheckBox)form.Controls["logocb"]).Checked = true;
+                    ((CheckBox)form.Controls["videocb"]).Checked = true;
+                    Start(form);
+                    foreach (string title in new[] { "___标题一", "___标题二" })
+                    {
+                        DataRow row = Row(Shown(form), title);
+                        using (var image = System.Drawing.Image.FromFile(Path.Combine(save, (string)row["文本"], row["文本"] + ".jpg")))
+                            Assert.Equal(64, image.Width);
+                        Assert.Equal("完成", Following(Shown(form), row)[0]["处理状态"]);
+                    }
+                    string dash = Path.Combine(save, (string)Row(Shown(form), "___标题一")["文本"], "(001)_第一部分.mp4");
+                    Assert.Equal("video\naudio", Ffprobe("-show_entries stream=codec_type", dash));
+                    string blv = Path.Combine(save, (string)Row(Shown(form), "___标题二")["文本"], "(001)_第二集.mp4");
+                    Assert.InRange(double.Parse(Ffprobe("-show_entries format=duration", blv)), 1.8, 2.5);
+                    Assert.Equal("2/2", form.Controls["videosval"].Text);
+                    Assert.Equal("2/2", form.Controls["proval"].Text);
+                }
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void StartCopiesALoneSegmentAndFailsAPartWhoseFfmpegCannotStart()
+        {
+            string root = NewDir(), save = NewDir();
+            Tree(root);
+            File.Delete(Path.Combine(root, "av2", "c_1", "lua.flv.80", "10.blv"));
+            Media(root, "av2", "lua.flv.80", "2.blv");
+            using (var form = Loaded(root, save))
+            {
+                Field("ffmpegpath").SetValue(form, Path.Combine(save, "missing", "ffmpeg.exe"));
+                ((CheckBox)form.Controls["videocb"]).Checked = true;
+                Start(form);
+                DataRow title = Row(Shown(form), "___标题一"), dash = Following(Shown(form), title)[0];
+                Assert.Equal("失败", dash["处理状态"]);
+                DataRow[] blv = Following(Shown(form), Row(Shown(form), "___标题二"));
+                Assert.Equal("完成", blv[0]["处理状态"]);
+                Assert.Equal(System.Drawing.Color.Tomato, Formatted(form, dash, "处理状态").ForeColor);
+                Assert.Equal(System.Drawing.Color.OliveDrab, Formatted(form, blv[0], "处理状态").ForeColor);
+                Assert.Equal(System.Drawing.Color.FromArgb(187, 206, 8), Formatted(form, title, "文本").BackColor);
+                Assert.Equal(System.Drawing.Color.White.ToArgb(), Formatted(form, title, "文本").ForeColor.ToArgb());
+                Assert.Equal(File.ReadAllBytes((string)blv[0]["源视频路径"]), File.ReadAllBytes((string)blv[0]["源视频路径保存"]));
+                Assert.Equal("2/2", form.Controls["proval"].Text);
+                Assert.True(form.Controls["loadbtn"].Enabled);
+            }
+        }
+
+        // <root>/av1: one DASH part; <root>/av2: one part of two .blv segments, named so that only number order puts 2 before 10
+        static void Tree(string root, string cover = "http://127.0.0.1/")
+        {
+            Part(root, "av1", "{\"media_type\":2,\"title\":\"标题一\",\"cover\":\"" + cover + "1.jpg\",\"page_data\":{\"part\":\"第一部分\"}}", "80", "video.m4s", "audio.m4s");
+            Part(root, "av2", "{\"media_type\":1,\"title\":\"标题二\",\"cover\":\"" + cover + "2.jpg\",\"ep\":{\"index_title\":\"第二集\"}}", "lua.flv.80", "10.blv", "2.blv");
         }
 
         static void Part(string root, string video, string json, string sub, params string[] files)
@@ -154,6 +234,69 @@ namespace 哔哩哔哩视频重命名.Tests
             File.WriteAllText(Path.Combine(root, video, "c_1", "entry.json"), json);
             foreach (string file in files)
                 File.WriteAllBytes(Path.Combine(dir, file), new byte[0]);
+        }
+
+        // real media made by ffmpeg over the named files of <root>/<video>/c_1/<sub>: video.m4s, audio.m4s or N.blv of one second
+        static void Media(string root, string video, string sub, params string[] files)
+        {
+            foreach (string file in files)
+            {
+                string path = Path.Combine(root, video, "c_1", sub, file);
+                if (file == "video.m4s")
+                    Ffmpeg("-f lavfi -i testsrc=size=160x120:rate=10 -t 1 -c:v libx264 -f mp4 -movflags frag_keyframe+empty_moov \"" + path + "\"");
+                else if (file == "audio.m4s")
+                    Ffmpeg("-f lavfi -i sine -t 1 -c:a aac -f mp4 -movflags frag_keyframe+empty_moov \"" + path + "\"");
+                else if (File.Exists(path))
+                    Ffmpeg("-f lavfi -i testsrc=size=160x120:rate=10 -f lavfi -i sine -t 1 -c:v libx264 -c:a aac -f flv \"" + path + "\"");
+            }
+        }
+
+        static void Ffmpeg(string args) => Run("ffmpeg", "-loglevel error -y " + args);
+
+        static string Ffprobe(string args, string file) => Run("ffprobe", "-v error " + args + " -of csv=p=0 \"" + file + "\"").Trim();
+
+        static string Run(string exe, string args)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+                return output;
+            }
+        }
+
+        static int FreePort()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            return port;
+        }
+
+        // 开始处理, then pump the form's messages until the start button is enabled again
+        static void Start(Form form)
+        {
+            Click(form, "startbtn");
+            Assert.False(form.Controls["loadbtn"].Enabled);
+            var watch = Stopwatch.StartNew();
+            while (!form.Controls["startbtn"].Enabled && watch.Elapsed < TimeSpan.FromMinutes(2))
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(form.Controls["startbtn"].Enabled);
+        }
+
+        // the style that the grid's CellFormatting gives a cell of a shown row
+        static DataGridViewCellStyle Formatted(Form form, DataRow row, string column)
+        {
+            var grid = (DataGridView)form.Controls["videogv"];
+            var e = new DataGridViewCellFormattingEventArgs(grid.Columns[column].Index, row.Table.Rows.IndexOf(row), row[column], typeof(string), new DataGridViewCellStyle());
+            typeof(DataGridView).GetMethod("OnCellFormatting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { e });
+            return e.CellStyle;
         }
 
         static MainForm Loaded(string root, string save)

@@ -62,7 +62,7 @@ namespace 哔哩哔哩视频重命名
         /// <summary>
         /// ffmpeg路径
         /// </summary>
-        private string ffmpegpath = AppDomain.CurrentDomain.BaseDirectory + "\\ffmpeg.exe";
+        private string ffmpegpath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
         /// <summary>
         /// ffmpeg启动信息
         /// </summary>
@@ -1176,7 +1176,7 @@ namespace 哔哩哔哩视频重命名
                                     else
                                     {
                                         string tmpvido = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString()) + "\\tmp";
-                                        string exePath = AppDomain.CurrentDomain.BaseDirectory + "ffmpeg.exe";
+                                        string exePath = ffmpegpath;
                                         System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(exePath);
                                         info.UseShellExecute = false;
                                         info.CreateNoWindow = true;//不创建黑色命令窗口
@@ -1190,7 +1190,7 @@ namespace 哔哩哔哩视频重命名
                                         //合并片段
                                         string fileitemstr = "  -f concat -safe 0 -i \"{0}\" -c copy -y \"{1}\"   ";
                                         StringBuilder fileitemsb = new StringBuilder();
-                                        string tmplist = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString()) + "\\filelist.txt";
+                                        string tmplist = Path.Combine(Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString()), "filelist.txt");
                                         FileStream fs = new FileStream(tmplist, FileMode.Create);
                                         for (int filec = i + 1; filec < videodt.Rows.Count; filec++)
                                         {
