@@ -246,7 +246,7 @@ namespace 哔哩哔哩视频重命名.Tests
                     Ffmpeg("-f lavfi -i testsrc=size=160x120:rate=10 -t 1 -c:v libx264 -f mp4 -movflags frag_keyframe+empty_moov \"" + path + "\"");
                 else if (file == "audio.m4s")
                     Ffmpeg("-f lavfi -i sine -t 1 -c:a aac -f mp4 -movflags frag_keyframe+empty_moov \"" + path + "\"");
-                else if (File.Exists(path))
+                else
                     Ffmpeg("-f lavfi -i testsrc=size=160x120:rate=10 -f lavfi -i sine -t 1 -c:v libx264 -c:a aac -f flv \"" + path + "\"");
             }
         }
