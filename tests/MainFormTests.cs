@@ -158,7 +158,8 @@ namespace 哔哩哔哩视频重命名.Tests
                 {
                     HttpListenerContext context;
                     try { context = listener.GetContext(); } catch (HttpListenerException) { return; }
-                    byte[] bytes = File.ReadAllBytes(cover);
+                    // 2.jpg answers with a page, not an image
+                    byte[] bytes = context.Request.Url.AbsolutePath == "/1.jpg" ? File.ReadAllBytes(cover) : System.Text.Encoding.UTF8.GetBytes("<html></html>");
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 }
@@ -176,8 +177,12 @@ namespace 哔哩哔哩视频重命名.Tests
                     foreach (string title in new[] { "___标题一", "___标题二" })
                     {
                         DataRow row = Row(Shown(form), title);
-                        using (var image = System.Drawing.Image.FromFile(Path.Combine(save, (string)row["文本"], row["文本"] + ".jpg")))
-                            Assert.Equal(64, image.Width);
+                        string jpg = Path.Combine(save, (string)row["文本"], row["文本"] + ".jpg");
+                        if (title == "___标题一")
+                            using (var image = System.Drawing.Image.FromFile(jpg))
+                                Assert.Equal(64, image.Width);
+                        else
+                            Assert.False(File.Exists(jpg));
                         Assert.Equal("完成", Following(Shown(form), row)[0]["处理状态"]);
                     }
                     string dash = Path.Combine(save, (string)Row(Shown(form), "___标题一")["文本"], "(001)_第一部分.mp4");
@@ -217,6 +222,25 @@ namespace 哔哩哔哩视频重命名.Tests
                 Assert.Equal(File.ReadAllBytes((string)blv[0]["源视频路径"]), File.ReadAllBytes((string)blv[0]["源视频路径保存"]));
                 Assert.Equal("2/2", form.Controls["proval"].Text);
                 Assert.True(form.Controls["loadbtn"].Enabled);
+            }
+        }
+
+        [Fact]
+        public void StartFailsAPartThatFfmpegCannotMakeOrWhoseFolderCannotBeMade()
+        {
+            string root = NewDir(), save = NewDir(), cover = "http://127.0.0.1:" + FreePort() + "/";
+            Tree(root, cover);
+            Part(root, "av3", "{\"media_type\":2,\"title\":\"标题三\",\"cover\":\"" + cover + "3.jpg\",\"page_data\":{\"part\":\"第三部分\"}}", "80", "video.m4s", "audio.m4s");
+            using (var form = Loaded(root, save))
+            {
+                // empty streams and segments for parts one and two; a file where part three's folder goes
+                File.WriteAllText(Path.Combine(save, (string)Row(Shown(form), "___标题三")["文本"]), "");
+                ((CheckBox)form.Controls["logocb"]).Checked = true;
+                ((CheckBox)form.Controls["videocb"]).Checked = true;
+                Start(form);
+                foreach (string title in new[] { "___标题一", "___标题二", "___标题三" })
+                    Assert.Equal("失败", Following(Shown(form), Row(Shown(form), title))[0]["处理状态"]);
+                Assert.Equal("3/3", form.Controls["proval"].Text);
             }
         }
 

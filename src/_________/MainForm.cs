@@ -1072,9 +1072,9 @@ namespace 哔哩哔哩视频重命名
                                     response.Close();
                                     bitmap.Dispose();
                                 }
-                                catch (System.Net.WebException ex1)
+                                catch (Exception ex1)
                                 {
-                                    if (ex1.Status == System.Net.WebExceptionStatus.Timeout && retrycount < 3)
+                                    if ((ex1 as System.Net.WebException)?.Status == System.Net.WebExceptionStatus.Timeout && retrycount < 3)
                                     {
                                         continue;
                                     }
@@ -1114,18 +1114,22 @@ namespace 哔哩哔哩视频重命名
                                     this.videodt.Rows[i]["处理状态"] = "处理中";
                                     this.videogv.DataSource = this.GetDataView();
                                 }));
-                                //创建保存目录
-                                string savefilepath = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径保存"].ToString());
-                                if (!Directory.Exists(savefilepath))
-                                {
-                                    Directory.CreateDirectory(savefilepath);
-                                }
                                 try
                                 {
+                                    //创建保存目录
+                                    string savefilepath = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径保存"].ToString());
+                                    if (!Directory.Exists(savefilepath))
+                                    {
+                                        Directory.CreateDirectory(savefilepath);
+                                    }
                                     psi.Arguments = string.Format(" -i \"{0}\" -i \"{1}\" -vcodec copy -acodec copy -y \"{2}\" ", this.videodt.Rows[i]["源视频路径"].ToString(), this.videodt.Rows[i]["源音频路径"].ToString(), this.videodt.Rows[i]["源视频路径保存"].ToString());
                                     ffmpegprocess = Process.Start(psi);
                                     string outPut = ffmpegprocess.StandardError.ReadToEnd();
                                     ffmpegprocess.WaitForExit();
+                                    if (ffmpegprocess.ExitCode != 0)
+                                    {
+                                        throw new Exception(outPut);
+                                    }
                                     this.Invoke(new MethodInvoker(delegate
                                     {
                                         this.videodt.Rows[i]["处理状态"] = "完成";
@@ -1150,14 +1154,14 @@ namespace 哔哩哔哩视频重命名
                                     this.videodt.Rows[i]["处理状态"] = "处理中";
                                     this.videogv.DataSource = this.GetDataView();
                                 }));
-                                //创建保存目录
-                                string savefilepath = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径保存"].ToString());
-                                if (!Directory.Exists(savefilepath))
-                                {
-                                    Directory.CreateDirectory(savefilepath);
-                                }
                                 try
                                 {
+                                    //创建保存目录
+                                    string savefilepath = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径保存"].ToString());
+                                    if (!Directory.Exists(savefilepath))
+                                    {
+                                        Directory.CreateDirectory(savefilepath);
+                                    }
                                     List<VideoClass> sortfilelist = new List<VideoClass>();
                                     List<string> filelist = Directory.GetFiles(Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString())).Where(a => a.ToLower().EndsWith(".blv")).ToList();
                                     foreach (string item in filelist)
@@ -1198,7 +1202,7 @@ namespace 哔哩哔哩视频重命名
                                             {
                                                 break;
                                             }
-                                            byte[] bytes = Encoding.Default.GetBytes("file '" + this.videodt.Rows[filec]["源视频路径"].ToString() + "'\r\n");
+                                            byte[] bytes = Encoding.UTF8.GetBytes("file '" + this.videodt.Rows[filec]["源视频路径"].ToString() + "'\r\n");
                                             fs.Write(bytes, 0, bytes.Length);
                                         }
                                         //添加完成
@@ -1209,6 +1213,10 @@ namespace 哔哩哔哩视频重命名
                                             process = Process.Start(info);
                                             outPut = process.StandardError.ReadToEnd();
                                             process.WaitForExit();
+                                            if (process.ExitCode != 0)
+                                            {
+                                                throw new Exception(outPut);
+                                            }
                                         }
                                     }
 
