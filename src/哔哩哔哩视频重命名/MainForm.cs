@@ -861,13 +861,13 @@ namespace 哔哩哔哩视频重命名
                         //分集标题
                         if (model.page_data != null)
                         {
-                            partname = ViladPath(model.page_data.part);
+                            partname = ValidPath(model.page_data.part);
                         }
                         else
                         {
-                            partname = ViladPath(model.ep.index_title);
+                            partname = ValidPath(model.ep.index_title);
                         }
-                        model.title = ViladPath(model.title);
+                        model.title = ValidPath(model.title);
                         if (directorycindex == 0)
                         {
                             trdr["文本"] = trdr["文本"] + "___" + model.title;
@@ -1371,12 +1371,12 @@ namespace 哔哩哔哩视频重命名
             return string.Format("{0}/{1}", this.videodt.Select(" 处理状态='完成' or 处理状态='失败' ").Count(), this.videodt.Select(" 类型='item' ").Count());
         }
 
-        private string ViladPath(string path)
+        private string ValidPath(string path)
         {
-            string str = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
-            foreach (char Str in str)
+            string invalidchars = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
+            foreach (char invalidchar in invalidchars)
             {
-                path = path.Replace(Str.ToString(), "");
+                path = path.Replace(invalidchar.ToString(), "");
             }
             return path;
         }
@@ -1391,15 +1391,15 @@ namespace 哔哩哔哩视频重命名
             public string cover { get; set; }
 
 
-            public VideoJsonIltem1 page_data { get; set; }
-            public VideoJsonIltem2 ep { get; set; }
+            public VideoJsonPageData page_data { get; set; }
+            public VideoJsonEp ep { get; set; }
 
         }
-        private class VideoJsonIltem1
+        private class VideoJsonPageData
         {
             public string part { get; set; }
         }
-        private class VideoJsonIltem2
+        private class VideoJsonEp
         {
             public string index_title { get; set; }
         }
