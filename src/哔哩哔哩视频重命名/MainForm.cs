@@ -1179,9 +1179,7 @@ namespace 哔哩哔哩视频重命名
                                     }
                                     else
                                     {
-                                        string tmpvido = Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString()) + "\\tmp";
-                                        string exePath = ffmpegpath;
-                                        System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(exePath);
+                                        System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(ffmpegpath);
                                         info.UseShellExecute = false;
                                         info.CreateNoWindow = true;//不创建黑色命令窗口
                                         info.WindowStyle = ProcessWindowStyle.Hidden;//设置命令行窗口为影藏状态
@@ -1193,7 +1191,6 @@ namespace 哔哩哔哩视频重命名
                                         string outPut = "";
                                         //合并片段
                                         string fileitemstr = "  -f concat -safe 0 -i \"{0}\" -c copy -y \"{1}\"   ";
-                                        StringBuilder fileitemsb = new StringBuilder();
                                         string tmplist = Path.Combine(Path.GetDirectoryName(this.videodt.Rows[i]["源视频路径"].ToString()), "filelist.txt");
                                         FileStream fs = new FileStream(tmplist, FileMode.Create);
                                         for (int filec = i + 1; filec < videodt.Rows.Count; filec++)
