@@ -1274,9 +1274,9 @@ namespace 哔哩哔哩视频重命名
         private void videogv_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             //目录折叠、目录展开
-            if (e.ColumnIndex == 6 && this.videogv.Rows[e.RowIndex].Cells[1].Value.ToString() == "title")
+            if (e.ColumnIndex == this.按钮.Index && this.videogv.Rows[e.RowIndex].Cells[this.类型.Index].Value.ToString() == "title")
             {
-                int index = (int)this.videogv.Rows[e.RowIndex].Cells[0].Value;
+                int index = (int)this.videogv.Rows[e.RowIndex].Cells[this.索引.Index].Value;
                 if (this.videodt.Rows[index]["按钮类型"].ToString() == "collapse")
                 {
                     this.videodt.Rows[index]["按钮"] = expand_img;
@@ -1315,7 +1315,7 @@ namespace 哔哩哔哩视频重命名
         /// <param name="e"></param>
         private void videogv_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            int index = (int)this.videogv.Rows[e.RowIndex].Cells[0].Value;
+            int index = (int)this.videogv.Rows[e.RowIndex].Cells[this.索引.Index].Value;
             if (index > -1)
             {
                 if (this.videodt.Rows[index]["类型"].ToString() == "title")
